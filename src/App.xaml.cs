@@ -47,12 +47,20 @@ public partial class App : System.Windows.Application
         // Single instance — unless running a self-test, which should run even over a live instance.
         SelfTest = e.Args.Contains("--selftest");
         ShutdownMode = System.Windows.ShutdownMode.OnExplicitShutdown;
+        // A portable update starts this copy with the path of the copy it replaces.
+        var uIdx = Array.IndexOf(e.Args, "--updated-from");
+        var oldExe = uIdx >= 0 && uIdx + 1 < e.Args.Length ? e.Args[uIdx + 1] : null;
 
         if (!SelfTest)
         {
             // Owning the named mutex marks the first instance; a later launch gets createdNew
             // false and hands over to it.
             _instanceMutex = new Mutex(true, MutexName, out var createdNew);
+            // After an update the old copy is still exiting: wait for it to let go of the mutex
+            // instead of handing over to it.
+            if (!createdNew && oldExe != null)
+                try { createdNew = _instanceMutex.WaitOne(TimeSpan.FromSeconds(10)); }
+                catch (AbandonedMutexException) { createdNew = true; }
             if (!createdNew)
             {
                 // Wakes the running instance's ShowSignal thread so it brings its window forward,
@@ -71,6 +79,8 @@ public partial class App : System.Windows.Application
             _ = FenneNex.Diagnostics.SelfTestRunner.RunAsync(e.Args);
             return;
         }
+
+        if (oldExe != null) Task.Run(() => InstallService.TidyAfterUpdate(oldExe));
 
         var main = new MainWindow();
         MainWindow = main;

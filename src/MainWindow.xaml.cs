@@ -13,6 +13,7 @@ using FenneNex.Models;
 using FenneNex.Pages;
 using FenneNex.Services;
 using FenneNex.Windows;
+using CaptureMode = FenneNex.Services.CaptureMode;
 
 namespace FenneNex;
 
@@ -758,7 +759,7 @@ public partial class MainWindow : Window
     }
 
     /// <summary>Opens a web page from the update information in the browser.</summary>
-    private static void OpenWebsitePage(string url)
+    internal static void OpenWebsitePage(string url)
     {
         // Only web addresses are opened, never local files or programs.
         if (!Uri.TryCreate(url, UriKind.Absolute, out var uri) ||

@@ -134,7 +134,7 @@ namespace FenneNex.Pages
         public bool IsRecording => _rec?.IsRecording == true;
 
         /// <summary>
-        /// Finalises and saves any in-progress take quietly. Fire and forget.
+        /// Finalises and saves any in-progress take quietly: no status is shown for it.
         /// </summary>
         public void StopIfRecording()
         {

@@ -163,4 +163,15 @@ namespace FenneNex.Pages
             Refresh();
         }
     }
+
+    /// <summary>One row of the history list, bound by HistoryPage.xaml.</summary>
+    public class HistoryItem
+    {
+        public string Path { get; set; } = "";
+        public string Name { get; set; } = "";
+        public string Details { get; set; } = "";
+        public string Icon { get; set; } = "";
+        public Visibility TrimVisible { get; set; }
+        public bool IsNew { get; set; }
+    }
 }

@@ -230,7 +230,7 @@ public partial class VideoRecorderPage : UserControl
     public void UpdatePlanHint()
     {
         // Only the Free state shows the hint. Every other state hides it.
-        if (LicenseService.State == LicenseState.Free)
+        if (LicenseService.State == PlanState.Free)
         {
             PlanHint.Text = "Free version: videos up to 10 min, 720p, with a small watermark. " +
                             "Webcam is Pro.  ⭐ Upgrade to Pro →";

@@ -17,39 +17,6 @@ namespace FenneNex.Services;
 /// starts offline still shows the last-known ads), and its photos/videos are downloaded
 /// too, so a recording never depends on the network.
 /// </summary>
-public class AdItem
-{
-    /// <summary>"image" (photo), "video" (mp4), or "text" (caption only, the default).</summary>
-    [JsonPropertyName("type")] public string Type { get; set; } = "text";
-    /// <summary>
-    /// Id and MediaRev together name the cached media file, so a new rev downloads again and the
-    /// old file is removed.
-    /// </summary>
-    [JsonPropertyName("id")] public long Id { get; set; }
-    [JsonPropertyName("media")] public string? Media { get; set; }
-    [JsonPropertyName("media_rev")] public long? MediaRev { get; set; }
-    [JsonPropertyName("headline")] public string? Headline { get; set; }
-    [JsonPropertyName("body")] public string? Body { get; set; }
-    [JsonPropertyName("button")] public string? Button { get; set; }
-    [JsonPropertyName("click_url")] public string? ClickUrl { get; set; }
-    /// <summary>Seconds this ad stays up.</summary>
-    [JsonPropertyName("duration")] public int Duration { get; set; } = 15;
-    [JsonPropertyName("bg")] public string? Bg { get; set; }
-    [JsonPropertyName("fg")] public string? Fg { get; set; }
-
-    /// <summary>The downloaded copy of the media, filled in by the service (null = not available → skipped).</summary>
-    [JsonIgnore] public string? LocalMedia { get; set; }
-}
-
-public class AdFeed
-{
-    [JsonPropertyName("ads")] public List<AdItem> Ads { get; set; } = new();
-    /// <summary>
-    /// Values under 5 are raised to 5 minutes when applied to the timer.
-    /// </summary>
-    [JsonPropertyName("refresh_minutes")] public int RefreshMinutes { get; set; } = 30;
-}
-
 public static class AdService
 {
     private static readonly string Dir = Path.Combine(Environment.GetFolderPath(

@@ -141,7 +141,9 @@ public class AudioOnlyRecorder : IDisposable
     // True while Stop() is still finishing the encode.
     public bool IsSaving { get; private set; }
 
-    public void Stop(bool wait = false)
+    /// <param name="quiet">Finish and save the take without raising Completed or Failed, for a page
+    /// that is going away. The encode then runs on the calling thread, so the app may exit after.</param>
+    public void Stop(bool wait = false, bool quiet = false)
     {
         if (!_running) return;
         // Cleared first so pump ticks still in flight stop writing.
@@ -169,18 +171,18 @@ public class AudioOnlyRecorder : IDisposable
 
         // With wait=true the encode runs on the calling thread, as Dispose needs, so the file is
         // finished on return.
-        if (wait)
+        if (wait || quiet)
         {
-            Encode();
+            Encode(quiet);
             return;
         }
 
         // Encode off the UI thread so the app stays responsive.
-        Task.Run(Encode);
+        Task.Run(() => Encode());
     }
 
     // Encode the temp WAV into the final MP3, then report back.
-    private void Encode()
+    private void Encode(bool quiet = false)
     {
         try
         {
@@ -209,13 +211,13 @@ public class AudioOnlyRecorder : IDisposable
             }
             // IsSaving is cleared before Completed fires, so handlers see the save as finished.
             IsSaving = false;
-            Completed?.Invoke(LastOutputPath!);
+            if (!quiet) Completed?.Invoke(LastOutputPath!);
         }
         catch (Exception ex)
         {
             IsSaving = false;
             Log.Error("Audio save failed", ex);
-            Failed?.Invoke(ex.Message);
+            if (!quiet) Failed?.Invoke(ex.Message);
         }
     }
 

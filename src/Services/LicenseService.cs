@@ -8,6 +8,8 @@ using Microsoft.Win32;
 
 namespace FenneNex.Services
 {
+    public enum PlanState { Free, Trial, Pro }
+
     /// <summary>
     /// Free, trial and Pro plans. A Pro LICENSE KEY is "SR1-" + Base64url(JSON).Base64url(RSA-SHA256 signature),
     /// bound to one PC by its machine id. The app only holds the public key.

@@ -11,6 +11,7 @@ namespace FenneNex.Services
             Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "FenneNex", "log.txt");
 
         public static void Info(string msg) => Write("INFO", msg);
+        public static void Warn(string msg) => Write("WARN", msg);
         public static void Error(string msg, Exception ex = null) =>
             Write("ERROR", ex == null ? msg : $"{msg}: {ex}");
 

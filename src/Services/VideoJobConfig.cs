@@ -2,6 +2,9 @@ using System.Drawing;
 
 namespace FenneNex.Services
 {
+    /// <summary>What a recording captures. The pages store these as "FullScreen", "Custom" and "Window".</summary>
+    public enum CaptureMode { FullScreen, Region, Window }
+
     /// <summary>Everything needed to start a recording. Plain data - no UI dependency for testability.</summary>
     public class VideoJobConfig
     {

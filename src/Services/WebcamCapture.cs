@@ -55,7 +55,7 @@ namespace FenneNex.Services
                     (string.Equals(d.Id, deviceHint, StringComparison.OrdinalIgnoreCase) ||
                      string.Equals(d.Name, deviceHint, StringComparison.OrdinalIgnoreCase)))
                 ?? devices.FirstOrDefault(d => d.EnclosureLocation != null &&
-                        d.EnclosureLocation.Panel == Windows.Devices.Enumeration.Panel.Front)
+                        d.EnclosureLocation.Panel == global::Windows.Devices.Enumeration.Panel.Front)
                 ?? devices[0];
 
             DeviceName = device.Name;

@@ -5,6 +5,7 @@ using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Threading;
 using FenneNex.Services;
+using CaptureMode = FenneNex.Services.CaptureMode;
 
 // Floating in-recording toolbar: REC dot + live time, system-sound and mic mute
 // toggles, pause/resume, screenshot, stop. Positions itself near the captured
