@@ -78,7 +78,7 @@ public static class SelfTestRunner
 
         if (!await main.StartVideoRecordingAsync(skipCountdown: true))
         {
-            check("Video", false, "the recording did not start");
+            check("Video", false, finished.Task.IsCompleted ? finished.Task.Result.Error ?? "" : "the recording did not start");
             return;
         }
         if (!rec.HasFirstFrame && !await Within(firstFrame.Task, 15))
@@ -89,13 +89,7 @@ public static class SelfTestRunner
         }
         await Task.Delay(TimeSpan.FromSeconds(2));
         rec.Stop();
-        if (!await Within(finished.Task, 30))
-        {
-            check("Video", false, "the recording did not finish within 30 seconds");
-            return;
-        }
-        var (file, error) = finished.Task.Result;
-        check("Video", file != null && File.Exists(file), file ?? error ?? "no file");
+        await CheckSavedAsync("Video", finished.Task, check);
     }
 
     private static async Task CheckAudioAsync(Action<string, bool, string> check)
@@ -111,13 +105,20 @@ public static class SelfTestRunner
             await Task.Delay(TimeSpan.FromSeconds(2));
             audio.Stop();
         }
-        if (!await Within(done.Task, 30))
+        await CheckSavedAsync("Audio", done.Task, check);
+    }
+
+    /// <summary>Passes when the saved file (or the error) arrives within 30 seconds and the file exists.</summary>
+    private static async Task CheckSavedAsync(string name, Task<(string? Path, string? Error)> saved,
+                                              Action<string, bool, string> check)
+    {
+        if (!await Within(saved, 30))
         {
-            check("Audio", false, "the take was not saved within 30 seconds");
+            check(name, false, "nothing was saved within 30 seconds");
             return;
         }
-        var (file, error) = done.Task.Result;
-        check("Audio", file != null && File.Exists(file), file ?? error ?? "no file");
+        var (file, error) = saved.Result;
+        check(name, file != null && File.Exists(file), file ?? error ?? "no file");
     }
 
     private static async Task<bool> Within(Task task, int seconds) =>
