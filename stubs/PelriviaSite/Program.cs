@@ -13,6 +13,7 @@
 // Accounts and tickets are kept in memory only. Start it with
 //   dotnet run --project stubs/PelriviaSite -- --urls http://127.0.0.1:5080
 using System.Text.Json.Nodes;
+using Microsoft.AspNetCore.StaticFiles;
 
 var builder = WebApplication.CreateBuilder(args);
 var app = builder.Build();
@@ -41,7 +42,8 @@ app.MapGet("/api/update", (HttpRequest r, bool installed) =>
 app.MapGet("/api/files/{name}", (string name) =>
 {
     var path = Path.Combine(data, Path.GetFileName(name));
-    return File.Exists(path) ? Results.File(path, "application/octet-stream") : Results.NotFound();
+    if (!new FileExtensionContentTypeProvider().TryGetContentType(path, out var type)) type = "application/octet-stream";
+    return File.Exists(path) ? Results.File(path, type) : Results.NotFound();
 });
 
 app.MapGet("/api/app-ads", (HttpRequest r) =>
