@@ -170,15 +170,17 @@ public partial class MainWindow : Window
             if (SettingsService.Current.WebcamOverlay) SyncWebcamWindow();
             // Ads are not started in self-test runs.
             if (!App.SelfTest) AdService.Start();
-            // Hotkeys are attached once the window is loaded and has a handle.
-            _hotkeys.Attach(this);
-            _hotkeys.StartStopPressed += () => _ = ToggleRecordingAsync();
-            _hotkeys.PauseResumePressed += () => _bar?.TogglePause();
-            _hotkeys.ScreenshotPressed += () =>
-            {
-                if (RecordingService.Instance.IsBusy) TakeScreenshotQuick();
-                else TakeScreenshotFlow();
-            };
+        };
+
+        // Hotkeys are attached once, here: Attach creates the window handle, so F9/F10/F8 work
+        // from a --tray start before the window is ever shown.
+        _hotkeys.Attach(this);
+        _hotkeys.StartStopPressed += () => _ = ToggleRecordingAsync();
+        _hotkeys.PauseResumePressed += () => _bar?.TogglePause();
+        _hotkeys.ScreenshotPressed += () =>
+        {
+            if (RecordingService.Instance.IsBusy) TakeScreenshotQuick();
+            else TakeScreenshotFlow();
         };
     }
 
@@ -874,6 +876,9 @@ public partial class MainWindow : Window
         // An audio recording still running when the window closes is stopped here.
         _audio.StopIfRecording();
         base.OnClosed(e);
+        // ShutdownMode is OnExplicitShutdown, so a window closed for real (Close to tray off) ends
+        // the app here. A Shutdown already under way (ExitApp, self-test) ignores this one.
+        System.Windows.Application.Current.Shutdown();
     }
 
     private void Website_Click(object sender, MouseButtonEventArgs e) => OpenWebsite();

@@ -551,6 +551,9 @@ public partial class VideoRecorderPage : UserControl
     public VideoJobConfig? BuildConfig(out string? error)
     {
         error = null;
+        // A recording started from the tray or F9 before the page was ever shown: fill the lists
+        // now, so the saved microphone and camera are read rather than none.
+        if (MicBox.Items.Count == 0) PopulateDevices();
         var cfg = new VideoJobConfig
         {
             SystemAudio = SysAudioChk.IsChecked == true,

@@ -10,17 +10,22 @@
 //   GET  /api/support/tickets/{n}            one ticket's thread; its answers count as read
 //   POST /api/support/tickets/{n}/reply      {message}
 //   POST /api/support/desk/{n}/answer        {message}: the support desk answers (the app never calls it)
-// Accounts and tickets are kept in memory only. Start it with
+// Accounts (token -> name) and tickets, with their messages and read marks, are kept in support.json
+// of the data folder: read at start and written after each change. Start it with
 //   dotnet run --project stubs/PelriviaSite -- --urls http://127.0.0.1:5080
+using System.Text.Json;
 using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.StaticFiles;
 
 var builder = WebApplication.CreateBuilder(args);
 var app = builder.Build();
 var data = Path.GetFullPath(app.Configuration["data"] ?? Path.Combine(AppContext.BaseDirectory, "data"));
-var users = new Dictionary<string, string>();   // token -> name
-var tickets = new List<Ticket>();
+var storePath = Path.Combine(data, "support.json");
+var store = File.Exists(storePath) ? JsonSerializer.Deserialize<Store>(File.ReadAllText(storePath))! : new Store();
+var users = store.Users;   // token -> name
+var tickets = store.Tickets;
 var gate = new object();
+void Save() => File.WriteAllText(storePath, JsonSerializer.Serialize(store));   // called under gate
 
 string FileUrl(HttpRequest r, string name) => $"{r.Scheme}://{r.Host}/api/files/{Uri.EscapeDataString(name)}";
 JsonNode ReadData(string name) => JsonNode.Parse(File.ReadAllText(Path.Combine(data, name)))!;
@@ -74,7 +79,7 @@ app.MapPost("/api/support/register", (Register body) =>
     if (string.IsNullOrWhiteSpace(body.Name) || string.IsNullOrWhiteSpace(body.Email))
         return Error(400, "Please enter your name and your e-mail address.");
     var token = Guid.NewGuid().ToString("N");
-    lock (gate) users[token] = body.Name.Trim();
+    lock (gate) { users[token] = body.Name.Trim(); Save(); }
     return Results.Json(new { token });
 });
 
@@ -99,6 +104,7 @@ app.MapPost("/api/support/tickets", (HttpRequest r, NewTicket body) =>
         var t = new Ticket(tickets.Count + 1, token, body.Subject.Trim());
         t.Messages.Add(new Message(users[token], true, DateTime.UtcNow, body.Message.Trim()));
         tickets.Add(t);
+        Save();
         return Results.Json(new { number = t.Number });
     }
 });
@@ -117,6 +123,7 @@ app.MapGet("/api/support/tickets/{n:int}", (HttpRequest r, int n) =>
             messages = t.Messages.Select(m => new { from = m.From, mine = m.Mine, at = m.At, body = m.Body, files = Array.Empty<string>() }).ToList(),
         };
         foreach (var m in t.Messages) m.Read = true;
+        Save();
         return Results.Json(thread);
     }
 });
@@ -131,6 +138,7 @@ app.MapPost("/api/support/tickets/{n:int}/reply", (HttpRequest r, int n, Reply b
         t.Messages.Add(new Message(users[token], true, DateTime.UtcNow, body.Message.Trim()));
         t.Status = "open";
         t.Updated = DateTime.UtcNow;
+        Save();
         return Results.Json(new { number = n });
     }
 });
@@ -143,6 +151,7 @@ app.MapPost("/api/support/desk/{n:int}/answer", (int n, Reply body) =>
         t.Messages.Add(new Message("Pelrivia support", false, DateTime.UtcNow, body.Message ?? ""));
         t.Status = "answered";
         t.Updated = DateTime.UtcNow;
+        Save();
         return Results.Json(new { number = n });
     }
 });
@@ -169,5 +178,11 @@ class Ticket(int number, string token, string subject)
     public string Subject { get; } = subject;
     public string Status { get; set; } = "open";
     public DateTime Updated { get; set; } = DateTime.UtcNow;
-    public List<Message> Messages { get; } = new();
+    public List<Message> Messages { get; init; } = new();
+}
+
+class Store
+{
+    public Dictionary<string, string> Users { get; init; } = new();
+    public List<Ticket> Tickets { get; init; } = new();
 }

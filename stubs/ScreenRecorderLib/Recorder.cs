@@ -3,10 +3,18 @@
 // rebuilt. This library holds only the types and members that FenneNex calls, so the app builds and
 // its recording flow runs: Record reports "Recording" and one frame, Pause/Resume report their
 // status, Stop reports "Finishing", writes an EMPTY output file (nothing is captured or encoded)
-// and reports completion. The device and window lists are empty.
+// and reports completion. The window, camera and microphone lists and the capture exclusion come
+// from Windows itself (user32, Windows.Devices.Enumeration, NAudio's MMDeviceEnumerator); the
+// display list is empty.
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.IO;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Text;
+using NAudio.CoreAudioApi;
+using Windows.Devices.Enumeration;
 
 namespace ScreenRecorderLib
 {
@@ -80,14 +88,59 @@ namespace ScreenRecorderLib
 
         public DynamicOptionsBuilder GetDynamicOptionsBuilder() => new(_options);
 
-        public static void SetExcludeFromCapture(IntPtr hwnd, bool isExcluded) { }
+        /// <summary>WDA_EXCLUDEFROMCAPTURE (0x11) keeps the window out of captures; WDA_NONE (0) lets it back in.</summary>
+        public static void SetExcludeFromCapture(IntPtr hwnd, bool isExcluded)
+        {
+            if (!User32.SetWindowDisplayAffinity(hwnd, isExcluded ? 0x11u : 0u))
+                throw new Win32Exception(Marshal.GetLastWin32Error());
+        }
 
         public static List<RecordableDisplay> GetDisplays() => new();
-        public static List<RecordableWindow> GetWindows() => new();
-        public static List<RecordableCamera> GetSystemVideoCaptureDevices() => new();
-        public static List<AudioDevice> GetSystemAudioDevices(AudioDeviceSource source) => new();
+
+        /// <summary>The visible top-level windows that have a title.</summary>
+        public static List<RecordableWindow> GetWindows()
+        {
+            var windows = new List<RecordableWindow>();
+            User32.EnumWindows((hwnd, _) =>
+            {
+                var title = new StringBuilder(512);
+                if (User32.IsWindowVisible(hwnd) && User32.GetWindowText(hwnd, title, title.Capacity) > 0)
+                    windows.Add(new RecordableWindow { Title = title.ToString(), Handle = hwnd });
+                return true;
+            }, IntPtr.Zero);
+            return windows;
+        }
+
+        /// <summary>The cameras Windows lists; the id is the device name, as WebcamCapture matches it.</summary>
+        public static List<RecordableCamera> GetSystemVideoCaptureDevices() =>
+            DeviceInformation.FindAllAsync(DeviceClass.VideoCapture).AsTask().GetAwaiter().GetResult()
+                .Select(d => new RecordableCamera { FriendlyName = d.Name, DeviceName = d.Id }).ToList();
+
+        /// <summary>The active capture endpoints; the endpoint id is the device name.</summary>
+        public static List<AudioDevice> GetSystemAudioDevices(AudioDeviceSource source)
+        {
+            using var enumerator = new MMDeviceEnumerator();
+            return enumerator.EnumerateAudioEndPoints(DataFlow.Capture, DeviceState.Active)
+                .Select(d => new AudioDevice { FriendlyName = d.FriendlyName, DeviceName = d.ID }).ToList();
+        }
 
         public void Dispose() { }
+    }
+
+    internal static class User32
+    {
+        internal delegate bool EnumWindowsProc(IntPtr hwnd, IntPtr lParam);
+
+        [DllImport("user32.dll")]
+        internal static extern bool EnumWindows(EnumWindowsProc callback, IntPtr lParam);
+        [DllImport("user32.dll")]
+        internal static extern bool IsWindowVisible(IntPtr hwnd);
+        [DllImport("user32.dll", CharSet = CharSet.Unicode)]
+        internal static extern int GetWindowText(IntPtr hwnd, StringBuilder text, int maxCount);
+        [DllImport("user32.dll")]
+        internal static extern bool IsWindow(IntPtr hwnd);
+        [DllImport("user32.dll", SetLastError = true)]
+        internal static extern bool SetWindowDisplayAffinity(IntPtr hwnd, uint affinity);
     }
 
     public class DynamicOptionsBuilder
