@@ -54,9 +54,9 @@ namespace FenneNex.Pages
             MicBox.Items.Add(new ComboBoxItem { Content = "Default microphone", Tag = null });
             try
             {
-                var en = new MMDeviceEnumerator();
+                using var en = new MMDeviceEnumerator();
                 foreach (var d in en.EnumerateAudioEndPoints(DataFlow.Capture, DeviceState.Active))
-                    MicBox.Items.Add(new ComboBoxItem { Content = d.FriendlyName, Tag = d.ID });
+                    using (d) MicBox.Items.Add(new ComboBoxItem { Content = d.FriendlyName, Tag = d.ID });
             }
             catch { /* no devices/endpoints — keep only the default entry */ }
             MicBox.SelectedIndex = 0;

@@ -159,7 +159,12 @@ namespace FenneNex.Pages
             if (!((sender as Button)?.Tag is string p) || !File.Exists(p)) return;
             if (MessageBox.Show(Window.GetWindow(this), "Delete " + Path.GetFileName(p) + "?", "Delete recording",
                     MessageBoxButton.YesNo, MessageBoxImage.Exclamation) != MessageBoxResult.Yes) return;
-            try { File.Delete(p); } catch { }
+            try { File.Delete(p); }
+            catch (Exception ex)
+            {
+                MessageBox.Show(Window.GetWindow(this), "Could not delete " + Path.GetFileName(p) + ": " + ex.Message,
+                    "Delete recording", MessageBoxButton.OK, MessageBoxImage.Warning);
+            }
             Refresh();
         }
     }

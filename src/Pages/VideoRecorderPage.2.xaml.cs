@@ -151,6 +151,7 @@ namespace FenneNex.Pages
 
         private void PopulateDevices()
         {
+            bool wasLoading = _loading;
             try
             {
                 var prevDisp = (DisplayBox.SelectedItem as ComboBoxItem)?.Tag;
@@ -185,7 +186,7 @@ namespace FenneNex.Pages
                 // overwrite the saved WebcamDevice with the first camera and raise WebcamChanged.
                 // The old value is restored rather than reset to false, because this also runs
                 // while _loading is already true.
-                bool wasLoading = _loading; _loading = true;
+                _loading = true;
                 CamBox.Items.Clear();
                 foreach (var c in RecordingService.GetCameras())
                     CamBox.Items.Add(new ComboBoxItem { Content = c.FriendlyName, Tag = c.DeviceName });
@@ -216,6 +217,7 @@ namespace FenneNex.Pages
             }
             catch (Exception ex)
             {
+                _loading = wasLoading;
                 Log.Error("Device enumeration failed", ex);
                 StatusText.Text = "Device enumeration failed: " + ex.Message;
             }

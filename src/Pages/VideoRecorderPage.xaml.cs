@@ -265,6 +265,7 @@ public partial class VideoRecorderPage : UserControl
 
     private void PopulateDevices()
     {
+        bool wasLoading = _loading;
         try
         {
             // The tag is the screen's device name. It survives Clear so the same display can be
@@ -298,7 +299,6 @@ public partial class VideoRecorderPage : UserControl
             for (int i = 0; i < MicBox.Items.Count; i++)
                 if (Equals((MicBox.Items[i] as ComboBoxItem)?.Tag, savedMic)) MicBox.SelectedIndex = i;
 
-            bool wasLoading = _loading;
             _loading = true;    // the camera selection must not mark settings dirty either
             CamBox.Items.Clear();
             foreach (RecordableCamera cam in RecordingService.GetCameras())
@@ -329,7 +329,8 @@ public partial class VideoRecorderPage : UserControl
         }
         catch (Exception ex)
         {
-            // A throw here skips the remaining lists and DevicesLoaded.
+            // A throw here skips the remaining lists and DevicesLoaded, but not the _loading restore.
+            _loading = wasLoading;
             Log.Error("Device enumeration failed", ex);
             StatusText.Text = "Device enumeration failed: " + ex.Message;
         }

@@ -8,6 +8,7 @@ using NAudio.CoreAudioApi;
 using NAudio.MediaFoundation;
 using NAudio.Wave;
 using NAudio.Wave.SampleProviders;
+using FenneNex.Models;
 
 // Disambiguate against other libs.
 using Timer = System.Timers.Timer;
@@ -111,8 +112,8 @@ public class AudioOnlyRecorder : IDisposable
             _mixer = new MixingSampleProvider(providers) { ReadFully = false };
 
             // The output folder is created up front, so a bad folder fails before recording starts
-            // instead of at save.
-            Directory.CreateDirectory(SettingsService.Current.OutputFolder);
+            // instead of at save. A blank setting falls back to the default folder, as for a video.
+            Directory.CreateDirectory(OutputFolder);
             // The WAV goes to the temp folder. Only the encoded result lands in the output folder.
             _wavPath = Path.Combine(Path.GetTempPath(), $"pelrivia_audio_{Guid.NewGuid():N}.wav");
             _writer = new WaveFileWriter(_wavPath, MixFormat);
@@ -134,6 +135,8 @@ public class AudioOnlyRecorder : IDisposable
         catch (Exception ex)
         {
             CleanupCapture();
+            // A writer already open is closed and its empty temp WAV removed.
+            if (_writer != null) { _writer.Dispose(); _writer = null; try { File.Delete(_wavPath); } catch { } }
             Failed?.Invoke(ex.Message);
         }
     }
@@ -173,28 +176,30 @@ public class AudioOnlyRecorder : IDisposable
         // finished on return.
         if (wait || quiet)
         {
-            Encode(quiet);
+            Encode(_wavPath, quiet);
             return;
         }
 
-        // Encode off the UI thread so the app stays responsive.
-        Task.Run(() => Encode());
+        // Encode off the UI thread so the app stays responsive. The path is taken now, because a
+        // new Start may set _wavPath before the encode has read it.
+        var wavPath = _wavPath;
+        Task.Run(() => Encode(wavPath));
     }
 
     // Encode the temp WAV into the final MP3, then report back.
-    private void Encode(bool quiet = false)
+    private void Encode(string wavPath, bool quiet = false)
     {
         try
         {
-            var finalPath = Path.Combine(SettingsService.Current.OutputFolder,
+            var finalPath = Path.Combine(OutputFolder,
                 $"Audio {DateTime.Now:yyyy-MM-dd HH-mm-ss}.mp3");
             try
             {
                 // Media Foundation must be started before the MP3 encoder is used.
                 MediaFoundationApi.Startup();
-                using (var reader = new AudioFileReader(_wavPath))
+                using (var reader = new AudioFileReader(wavPath))
                     MediaFoundationEncoder.EncodeToMp3(reader, finalPath);
-                try { File.Delete(_wavPath); } catch { }
+                try { File.Delete(wavPath); } catch { }
                 LastOutputPath = finalPath;
             }
             catch (Exception encEx)
@@ -206,7 +211,7 @@ public class AudioOnlyRecorder : IDisposable
                 try { if (File.Exists(finalPath)) File.Delete(finalPath); } catch { }
                 var wavFinal = Path.ChangeExtension(finalPath, ".wav");
                 if (File.Exists(wavFinal)) File.Delete(wavFinal);
-                File.Move(_wavPath, wavFinal);
+                File.Move(wavPath, wavFinal);
                 LastOutputPath = wavFinal;
             }
             // IsSaving is cleared before Completed fires, so handlers see the save as finished.
@@ -251,6 +256,9 @@ public class AudioOnlyRecorder : IDisposable
         }
         catch (Exception ex) { Log.Error("Audio pump", ex); }
     }
+
+    private static string OutputFolder => string.IsNullOrWhiteSpace(SettingsService.Current.OutputFolder)
+        ? new AppSettings().OutputFolder : SettingsService.Current.OutputFolder;
 
     private static ISampleProvider Resample(ISampleProvider input)
     {

@@ -213,14 +213,16 @@ public class RecordingService
         rec.OnRecordingComplete += (_, e) =>
         {
             Log.Info($"Complete: {e.FilePath}");
+            bool current = _recorder == rec;
             Finish(rec);
-            Completed?.Invoke(e.FilePath);
+            if (current) Completed?.Invoke(e.FilePath);
         };
         rec.OnRecordingFailed += (_, e) =>
         {
             Log.Error($"Engine failed: {e.Error}", null);
+            bool current = _recorder == rec;
             Finish(rec);
-            Failed?.Invoke(string.IsNullOrWhiteSpace(e.Error) ? "Unknown recording error." : e.Error);
+            if (current) Failed?.Invoke(string.IsNullOrWhiteSpace(e.Error) ? "Unknown recording error." : e.Error);
         };
         rec.OnStatusChanged += (_, e) =>
         {
@@ -263,6 +265,7 @@ public class RecordingService
             Status = RecorderStatus.Idle;
             StatusChanged?.Invoke(Status);
             try { rec.Dispose(); } catch { /* ignore */ }
+            if (_watermarkPng != null) { try { File.Delete(_watermarkPng); } catch { /* ignore */ } _watermarkPng = null; }
             throw;
         }
     }
@@ -333,17 +336,20 @@ public class RecordingService
 
     /// <summary>
     /// Runs from both the complete and failed callbacks; a recorder that is no longer current
-    /// leaves _recorder as it is.
+    /// leaves _recorder, the status and the watermark as they are.
     /// </summary>
     private void Finish(Recorder rec)
     {
-        if (_recorder == rec) _recorder = null;
-        Status = RecorderStatus.Idle;
-        StatusChanged?.Invoke(Status);
-        if (_watermarkPng != null)
+        if (_recorder == rec)
         {
-            try { File.Delete(_watermarkPng); } catch { /* ignore */ }
-            _watermarkPng = null;
+            _recorder = null;
+            Status = RecorderStatus.Idle;
+            StatusChanged?.Invoke(Status);
+            if (_watermarkPng != null)
+            {
+                try { File.Delete(_watermarkPng); } catch { /* ignore */ }
+                _watermarkPng = null;
+            }
         }
         // Dispose the engine after a short delay.
         _ = Task.Run(async () =>
@@ -379,9 +385,13 @@ public class RecordingService
     public static string SaveScreenshot(Bitmap image)
     {
         var settings = SettingsService.Current;
-        Directory.CreateDirectory(settings.OutputFolder);
+        var outDir = string.IsNullOrWhiteSpace(settings.OutputFolder) ? new AppSettings().OutputFolder : settings.OutputFolder;
+        Directory.CreateDirectory(outDir);
         var isJpeg = settings.ScreenshotFormat.Equals("jpg", StringComparison.OrdinalIgnoreCase);
-        var path = Path.Combine(settings.OutputFolder, $"Screenshot {DateTime.Now:yyyy-MM-dd HH-mm-ss}.{(isJpeg ? "jpg" : "png")}");
+        // A second screenshot within the same second gets " (2)", " (3)" … instead of overwriting.
+        string name = $"Screenshot {DateTime.Now:yyyy-MM-dd HH-mm-ss}", ext = isJpeg ? "jpg" : "png";
+        var path = Path.Combine(outDir, $"{name}.{ext}");
+        for (int n = 2; File.Exists(path); n++) path = Path.Combine(outDir, $"{name} ({n}).{ext}");
         if (isJpeg)
         {
             // JPEG has no alpha, so the image is first drawn over white; otherwise transparent
@@ -405,9 +415,12 @@ public class RecordingService
     public static string TakeScreenshot(Rectangle physicalArea)
     {
         var settings = SettingsService.Current;
-        Directory.CreateDirectory(settings.OutputFolder);
+        var outDir = string.IsNullOrWhiteSpace(settings.OutputFolder) ? new AppSettings().OutputFolder : settings.OutputFolder;
+        Directory.CreateDirectory(outDir);
         var ext = settings.ScreenshotFormat.Equals("jpg", StringComparison.OrdinalIgnoreCase) ? "jpg" : "png";
-        var path = Path.Combine(settings.OutputFolder, $"Screenshot {DateTime.Now:yyyy-MM-dd HH-mm-ss}.{ext}");
+        var name = $"Screenshot {DateTime.Now:yyyy-MM-dd HH-mm-ss}";
+        var path = Path.Combine(outDir, $"{name}.{ext}");
+        for (int n = 2; File.Exists(path); n++) path = Path.Combine(outDir, $"{name} ({n}).{ext}");
         using var bmp = new Bitmap(physicalArea.Width, physicalArea.Height);
         using (var g = Graphics.FromImage(bmp))
             g.CopyFromScreen(physicalArea.Left, physicalArea.Top, 0, 0, bmp.Size);

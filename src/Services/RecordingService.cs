@@ -207,16 +207,18 @@ public class RecordingService
         {
             Log.Info($"Complete: {e.FilePath}");
             // Finish runs before Completed fires, so listeners already see Idle and may start a
-            // new session.
+            // new session. An abandoned recorder's late event reaches no listener.
+            bool current = _recorder == rec;
             Finish(rec);
-            Completed?.Invoke(e.FilePath);
+            if (current) Completed?.Invoke(e.FilePath);
         };
         rec.OnRecordingFailed += (_, e) =>
         {
             Log.Error($"Engine failed: {e.Error}");
+            bool current = _recorder == rec;
             Finish(rec);
             // A blank engine error is replaced so Failed never carries an empty message.
-            Failed?.Invoke(string.IsNullOrWhiteSpace(e.Error) ? "Unknown recording error." : e.Error);
+            if (current) Failed?.Invoke(string.IsNullOrWhiteSpace(e.Error) ? "Unknown recording error." : e.Error);
         };
         rec.OnStatusChanged += (_, e) =>
         {
@@ -262,6 +264,8 @@ public class RecordingService
             StatusChanged?.Invoke(Status);
             // A failing Dispose is swallowed so the original exception is what gets rethrown.
             try { rec.Dispose(); } catch { }
+            if (_watermarkPng != null) { try { File.Delete(_watermarkPng); } catch { } _watermarkPng = null; }
+            if (_freeMarkPng != null) { try { File.Delete(_freeMarkPng); } catch { } _freeMarkPng = null; }
             throw;
         }
     }
@@ -345,14 +349,17 @@ public class RecordingService
     private void Finish(Recorder rec)
     {
         // Only a matching recorder is cleared, so a finished old instance cannot detach a newer
-        // session.
-        if (_recorder == rec) _recorder = null;
-        Status = RecorderStatus.Idle;
-        StatusChanged?.Invoke(Status);
-        // Safe right away: _recorder is already cleared, so a new session can
-        // no longer write its watermark into these files.
-        if (_watermarkPng != null) { try { File.Delete(_watermarkPng); } catch { } _watermarkPng = null; }
-        if (_freeMarkPng != null) { try { File.Delete(_freeMarkPng); } catch { } _freeMarkPng = null; }
+        // session, set it Idle or delete its overlays.
+        if (_recorder == rec)
+        {
+            _recorder = null;
+            Status = RecorderStatus.Idle;
+            StatusChanged?.Invoke(Status);
+            // Safe right away: _recorder is already cleared, so a new session can
+            // no longer write its watermark into these files.
+            if (_watermarkPng != null) { try { File.Delete(_watermarkPng); } catch { } _watermarkPng = null; }
+            if (_freeMarkPng != null) { try { File.Delete(_freeMarkPng); } catch { } _freeMarkPng = null; }
+        }
         // The delayed dispose works on the captured instance, not on _recorder.
         _ = Task.Run(async () =>
         {
@@ -413,12 +420,16 @@ public class RecordingService
     public static string SaveScreenshot(Bitmap image)
     {
         var s = SettingsService.Current;
-        Directory.CreateDirectory(s.OutputFolder);
+        // A blank output folder setting falls back to the default folder, as in Start.
+        var folder = string.IsNullOrWhiteSpace(s.OutputFolder) ? new AppSettings().OutputFolder : s.OutputFolder;
+        Directory.CreateDirectory(folder);
         // Any format other than "jpg" (in any case) saves as PNG.
         bool jpg = s.ScreenshotFormat.Equals("jpg", StringComparison.OrdinalIgnoreCase);
-        // The name has one-second resolution, so two screenshots within the same second share a
-        // path.
-        var path = Path.Combine(s.OutputFolder, $"Screenshot {DateTime.Now:yyyy-MM-dd HH-mm-ss}.{(jpg ? "jpg" : "png")}");
+        // The name has one-second resolution, so a second screenshot within the same second gets
+        // " (2)", " (3)" … instead of overwriting the first.
+        string name = $"Screenshot {DateTime.Now:yyyy-MM-dd HH-mm-ss}", ext = jpg ? "jpg" : "png";
+        var path = Path.Combine(folder, $"{name}.{ext}");
+        for (int n = 2; File.Exists(path); n++) path = Path.Combine(folder, $"{name} ({n}).{ext}");
         if (jpg)
         {
             // JPEG has no alpha: composite transparent areas onto white first.
@@ -440,9 +451,12 @@ public class RecordingService
     public static string TakeScreenshot(Rectangle physicalArea)
     {
         var s = SettingsService.Current;
-        Directory.CreateDirectory(s.OutputFolder);
+        var folder = string.IsNullOrWhiteSpace(s.OutputFolder) ? new AppSettings().OutputFolder : s.OutputFolder;
+        Directory.CreateDirectory(folder);
         var ext = s.ScreenshotFormat.Equals("jpg", StringComparison.OrdinalIgnoreCase) ? "jpg" : "png";
-        var path = Path.Combine(s.OutputFolder, $"Screenshot {DateTime.Now:yyyy-MM-dd HH-mm-ss}.{ext}");
+        var name = $"Screenshot {DateTime.Now:yyyy-MM-dd HH-mm-ss}";
+        var path = Path.Combine(folder, $"{name}.{ext}");
+        for (int n = 2; File.Exists(path); n++) path = Path.Combine(folder, $"{name} ({n}).{ext}");
 
         // physicalArea must have a positive width and height, or the Bitmap constructor throws.
         using var bmp = new Bitmap(physicalArea.Width, physicalArea.Height);

@@ -203,6 +203,9 @@ namespace FenneNex.Services
             catch (Exception e)
             {
                 Log.Warn("Webcam stop: " + e.Message);
+                // A failed stop still releases the reader and the camera.
+                try { _reader?.Dispose(); } catch { }
+                try { _capture?.Dispose(); } catch { }
             }
             finally
             {

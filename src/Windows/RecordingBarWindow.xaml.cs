@@ -75,6 +75,10 @@ namespace FenneNex.Windows
             // corner.
             if (RecordingService.Instance.CurrentMode == CaptureMode.Region && !bounds.IsEmpty)
             {
+                // The region's own monitor bounds the bar, so a region on a second monitor keeps
+                // the bar beside it.
+                var wa = System.Windows.Forms.Screen.FromRectangle(bounds).WorkingArea;
+                work = new Rect(wa.Left * dx, wa.Top * dy, wa.Width * dx, wa.Height * dy);
                 double rx = bounds.Left * dx, ry = bounds.Top * dy;
                 double rw = bounds.Width * dx, rh = bounds.Height * dy;
                 double centerX = rx + rw / 2 - ActualWidth / 2;

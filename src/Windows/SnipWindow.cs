@@ -169,7 +169,7 @@ namespace FenneNex.Windows
             if (_modeButtons.TryGetValue(m, out var rb) && rb.IsChecked != true) rb.IsChecked = true;   // keep highlight in sync
             // Switching modes drops any drag in progress so a half-drawn selection cannot finish
             // in the new mode.
-            _dragging = false; _free.Clear(); ShowSelection(null);
+            _dragging = false; _canvas.ReleaseMouseCapture(); _free.Clear(); ShowSelection(null);
             Cursor = (m == SnipMode.Rectangle || m == SnipMode.Freeform) ? Cursors.Cross : Cursors.Hand;
             // Window and Full screen modes highlight under the cursor at once instead of waiting
             // for the next mouse move.
