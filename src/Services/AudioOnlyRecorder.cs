@@ -8,7 +8,6 @@ using NAudio.CoreAudioApi;
 using NAudio.MediaFoundation;
 using NAudio.Wave;
 using NAudio.Wave.SampleProviders;
-using FenneNex.Models;
 
 // Disambiguate against other libs.
 using Timer = System.Timers.Timer;
@@ -113,7 +112,7 @@ public class AudioOnlyRecorder : IDisposable
 
             // The output folder is created up front, so a bad folder fails before recording starts
             // instead of at save. A blank setting falls back to the default folder, as for a video.
-            Directory.CreateDirectory(OutputFolder);
+            Directory.CreateDirectory(RecordingService.OutputFolder);
             // The WAV goes to the temp folder. Only the encoded result lands in the output folder.
             _wavPath = Path.Combine(Path.GetTempPath(), $"pelrivia_audio_{Guid.NewGuid():N}.wav");
             _writer = new WaveFileWriter(_wavPath, MixFormat);
@@ -191,7 +190,7 @@ public class AudioOnlyRecorder : IDisposable
     {
         try
         {
-            var finalPath = Path.Combine(OutputFolder,
+            var finalPath = Path.Combine(RecordingService.OutputFolder,
                 $"Audio {DateTime.Now:yyyy-MM-dd HH-mm-ss}.mp3");
             try
             {
@@ -256,9 +255,6 @@ public class AudioOnlyRecorder : IDisposable
         }
         catch (Exception ex) { Log.Error("Audio pump", ex); }
     }
-
-    private static string OutputFolder => string.IsNullOrWhiteSpace(SettingsService.Current.OutputFolder)
-        ? new AppSettings().OutputFolder : SettingsService.Current.OutputFolder;
 
     private static ISampleProvider Resample(ISampleProvider input)
     {

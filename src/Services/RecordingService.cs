@@ -46,6 +46,10 @@ public class RecordingService
     public event Action<string>? Completed, Failed;
 
     public bool IsBusy => _recorder != null;
+
+    /// <summary>The output folder setting, or the default folder of a fresh AppSettings when it is blank.</summary>
+    public static string OutputFolder => string.IsNullOrWhiteSpace(SettingsService.Current.OutputFolder)
+        ? new AppSettings().OutputFolder : SettingsService.Current.OutputFolder;
     public bool IsPaused => Status == RecorderStatus.Paused;
 
     public void Start(VideoJobConfig cfg)
@@ -55,7 +59,7 @@ public class RecordingService
         if (IsBusy) return;
         var s = SettingsService.Current;
         // A blank output folder setting falls back to the default folder of a fresh AppSettings.
-        var folder = string.IsNullOrWhiteSpace(s.OutputFolder) ? new AppSettings().OutputFolder : s.OutputFolder;
+        var folder = OutputFolder;
         Directory.CreateDirectory(folder);
         CurrentFilePath = Path.Combine(folder, $"Recording {DateTime.Now:yyyy-MM-dd HH-mm-ss}.mp4");
         CurrentMode = cfg.Mode;
@@ -420,8 +424,7 @@ public class RecordingService
     public static string SaveScreenshot(Bitmap image)
     {
         var s = SettingsService.Current;
-        // A blank output folder setting falls back to the default folder, as in Start.
-        var folder = string.IsNullOrWhiteSpace(s.OutputFolder) ? new AppSettings().OutputFolder : s.OutputFolder;
+        var folder = OutputFolder;
         Directory.CreateDirectory(folder);
         // Any format other than "jpg" (in any case) saves as PNG.
         bool jpg = s.ScreenshotFormat.Equals("jpg", StringComparison.OrdinalIgnoreCase);
@@ -451,7 +454,7 @@ public class RecordingService
     public static string TakeScreenshot(Rectangle physicalArea)
     {
         var s = SettingsService.Current;
-        var folder = string.IsNullOrWhiteSpace(s.OutputFolder) ? new AppSettings().OutputFolder : s.OutputFolder;
+        var folder = OutputFolder;
         Directory.CreateDirectory(folder);
         var ext = s.ScreenshotFormat.Equals("jpg", StringComparison.OrdinalIgnoreCase) ? "jpg" : "png";
         var name = $"Screenshot {DateTime.Now:yyyy-MM-dd HH-mm-ss}";
