@@ -63,10 +63,10 @@ namespace FenneNex.Windows
             double dy = src?.CompositionTarget?.TransformFromDevice.M22 ?? 1;
             // Outset by 4 DIP on each side, so 8 in total. A 1000 px wide area at 125% becomes 800
             // + 8 = 808 DIP.
-            Left = _phys.Left * dx - 4;
-            Top = _phys.Top * dy - 4;
-            Width = _phys.Width * dx + 8;
-            Height = _phys.Height * dy + 8;
+            Left = _phys.Left * dx - Pad;
+            Top = _phys.Top * dy - Pad;
+            Width = _phys.Width * dx + 2 * Pad;
+            Height = _phys.Height * dy + 2 * Pad;
         }
 
         private const int GWL_EXSTYLE = -20;
