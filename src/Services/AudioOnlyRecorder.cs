@@ -41,7 +41,7 @@ public class AudioOnlyRecorder : IDisposable
     /// <summary>
     /// One second of interleaved samples is 44100 × 2 = 88200 floats, the most Pump reads per pass.
     /// </summary>
-    private readonly float[] _pumpBuffer = new float[(int)MixFormat.SampleRate * MixFormat.Channels];
+    private readonly float[] _pumpBuffer = new float[MixFormat.SampleRate * MixFormat.Channels];
 
     public bool IsRecording => _running;
     public DateTime StartedUtc { get; private set; }

@@ -77,7 +77,7 @@ public class RecordingService
             case CaptureMode.Region when cfg.Region is { } r:
                 // The monitor is picked by the region's centre point, so any part lying on another
                 // monitor is cut away by NormalizeRegion.
-                var anchor = System.Windows.Forms.Screen.FromPoint(new Point(r.Left + r.Width / 2, r.Top + r.Height / 2));
+                var anchor = Screen.FromPoint(new Point(r.Left + r.Width / 2, r.Top + r.Height / 2));
                 var region = NormalizeRegion(r, anchor.Bounds);
                 // DisplayRecordingSource.SourceRect is in monitor-relative physical pixels.
                 sources.Add(new DisplayRecordingSource(anchor.DeviceName)
