@@ -46,11 +46,11 @@ public class RecordingService
     public event Action<string>? Completed, Failed;
 
     public bool IsBusy => _recorder != null;
+    public bool IsPaused => Status == RecorderStatus.Paused;
 
     /// <summary>The output folder setting, or the default folder of a fresh AppSettings when it is blank.</summary>
     public static string OutputFolder => string.IsNullOrWhiteSpace(SettingsService.Current.OutputFolder)
         ? new AppSettings().OutputFolder : SettingsService.Current.OutputFolder;
-    public bool IsPaused => Status == RecorderStatus.Paused;
 
     public void Start(VideoJobConfig cfg)
     {
@@ -268,8 +268,7 @@ public class RecordingService
             StatusChanged?.Invoke(Status);
             // A failing Dispose is swallowed so the original exception is what gets rethrown.
             try { rec.Dispose(); } catch { }
-            if (_watermarkPng != null) { try { File.Delete(_watermarkPng); } catch { } _watermarkPng = null; }
-            if (_freeMarkPng != null) { try { File.Delete(_freeMarkPng); } catch { } _freeMarkPng = null; }
+            DeleteOverlays();
             throw;
         }
     }
@@ -361,8 +360,7 @@ public class RecordingService
             StatusChanged?.Invoke(Status);
             // Safe right away: _recorder is already cleared, so a new session can
             // no longer write its watermark into these files.
-            if (_watermarkPng != null) { try { File.Delete(_watermarkPng); } catch { } _watermarkPng = null; }
-            if (_freeMarkPng != null) { try { File.Delete(_freeMarkPng); } catch { } _freeMarkPng = null; }
+            DeleteOverlays();
         }
         // The delayed dispose works on the captured instance, not on _recorder.
         _ = Task.Run(async () =>
@@ -370,6 +368,13 @@ public class RecordingService
             await Task.Delay(500);
             try { rec.Dispose(); } catch { }
         });
+    }
+
+    /// <summary>Deletes the temp watermark and free-mark PNGs, if any.</summary>
+    private void DeleteOverlays()
+    {
+        if (_watermarkPng != null) { try { File.Delete(_watermarkPng); } catch { } _watermarkPng = null; }
+        if (_freeMarkPng != null) { try { File.Delete(_freeMarkPng); } catch { } _freeMarkPng = null; }
     }
 
     /// <summary>Free-plan output cap: at most 1280x720. null = native size.
